@@ -44,18 +44,18 @@ namespace OBRENIX
             double headerY = topY - rowTitleH - rowSubH;
             double bodyTopY = headerY - rows.Count * rowH;
 
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY, 0), new Point3d(right, topY, 0)));
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY - rowTitleH, 0), new Point3d(right, topY - rowTitleH, 0)));
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, headerY, 0), new Point3d(right, headerY, 0)));
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, bodyTopY, 0), new Point3d(right, bodyTopY, 0)));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY, 0), new Point3d(right, topY, 0), (short)7));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY - rowTitleH, 0), new Point3d(right, topY - rowTitleH, 0), (short)7));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, headerY, 0), new Point3d(right, headerY, 0), (short)7));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, bodyTopY, 0), new Point3d(right, bodyTopY, 0), (short)7));
 
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY, 0), new Point3d(left, bodyTopY, 0)));
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(right, topY, 0), new Point3d(right, bodyTopY, 0)));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY, 0), new Point3d(left, bodyTopY, 0), (short)7));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(right, topY, 0), new Point3d(right, bodyTopY, 0), (short)7));
 
             for (int i = 1; i < colX.Count - 1; i++)
-                tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(colX[i], topY - rowTitleH, 0), new Point3d(colX[i], bodyTopY, 0)));
+                tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(colX[i], topY - rowTitleH, 0), new Point3d(colX[i], bodyTopY, 0), (short)7));
 
-            tableIds.Add(AcadUtil.AddText(db, tr, btr, "BẢNG TỌA ĐỘ & CẠNH", new Point3d((left + right) / 2.0, topY - rowTitleH / 2.0, 0), textH));
+            tableIds.Add(AcadUtil.AddText(db, tr, btr, "BẢNG TỌA ĐỘ & CẠNH", new Point3d((left + right) / 2.0, topY - rowTitleH / 2.0, 0), textH, 0.0, (short)4));
 
             for (int i = 0; i < headers.Count; i++)
             {
@@ -63,7 +63,7 @@ namespace OBRENIX
                     db, tr, btr, headers[i],
                     new Point3d((colX[i] + colX[i + 1]) / 2.0, headerY + rowSubH / 2.0, 0),
                     textH, 0.0,
-                    justify: (i == headers.Count - 1 && showLen) ? (short)2 : (short)4));
+                    aci: (i == headers.Count - 1 && showLen) ? (short)2 : (short)4));
             }
 
             for (int r = 0; r < rows.Count; r++)
@@ -76,7 +76,7 @@ namespace OBRENIX
                 if (showLen)
                     xRowR = showZ ? colX[4] : colX[3];
 
-                tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, yBot, 0), new Point3d(xRowR, yBot, 0)));
+                tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, yBot, 0), new Point3d(xRowR, yBot, 0), (short)7));
 
                 string xCell = rows[r].X ?? "";
                 string yCell = rows[r].Y ?? "";
@@ -97,7 +97,7 @@ namespace OBRENIX
                         db, tr, btr, cells[c],
                         new Point3d((colX[c] + colX[c + 1]) / 2.0, yy, 0),
                         textH, 0.0,
-                        justify: justify));
+                        aci: justify));
                 }
             }
 

@@ -1411,6 +1411,7 @@ namespace OBRENIX
                     PPTD_Impl.UpdateCurrentSessionSilent(doc);
                 }
 
+                ApplyDrawingVisibility();
                 RefreshPreviewSection();
             }
             catch (System.Exception ex)

@@ -5,6 +5,15 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 namespace OBRENIX
 {
+    internal enum TextStyleEncodingKind
+    {
+        Unknown,
+        Vni,
+        Tcvn3,
+        Shx,
+        Unicode
+    }
+
     internal static class TextStyleHelper
     {
         public static TextStyleEncodingKind DetectEncoding(

@@ -337,6 +337,21 @@ namespace OBRENIX
             }
         }
 
+        // Tạo Group (tên trùng thì thêm số) chứa các entity, trả về ObjectId của Group.
+        public static ObjectId CreateGroup(Database db, Transaction tr, string name, List<ObjectId> ids)
+        {
+            DBDictionary gd = (DBDictionary)tr.GetObject(db.GroupDictionaryId, OpenMode.ForWrite);
+            string key = name;
+            for (int n = 1; gd.Contains(key); n++) key = name + "_" + n;
+
+            Group g = new Group(name, true);
+            ObjectId groupId = gd.SetAt(key, g);
+            tr.AddNewlyCreatedDBObject(g, true);
+            foreach (ObjectId id in ids.Where(x => !x.IsNull && x.IsValid).Distinct())
+                g.Append(id);
+            return groupId;
+        }
+
     }
 
     // =========================================================

@@ -1,0 +1,13 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace Microsoft.Office.Interop.Excel
+{
+    [ComImport]
+    [Guid("000208D8-0000-0000-C000-000000000046")]
+    [TypeIdentifier]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface Worksheet
+    {
+    }
+}
