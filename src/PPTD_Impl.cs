@@ -481,29 +481,18 @@ namespace OBRENIX
             area = null;
 
             for (int i = 0; i < pts.Count; i++)
-            {
                 rows.Add(MakeRow(session, "R" + (i + 1), i + 1, pts[i], (withLength && i > 0) ? pts[i - 1] : (Point3d?)null, withZ));
-                if (withLength && i > 0) perimeter += Flat(pts[i - 1]).DistanceTo(Flat(pts[i]));
-            }
 
             if (closed && pts.Count > 2)
             {
                 PptdPointData close = MakeRow(session, CloseRowId, 1, pts[0], pts[pts.Count - 1], withZ);
                 close.Stt = rows[0].Stt;
                 rows.Add(close);
-                perimeter += Flat(pts[pts.Count - 1]).DistanceTo(Flat(pts[0]));
 
-                double a = 0.0;
-                for (int i = 0; i < pts.Count; i++)
-                {
-                    Point3d p = pts[i], q = pts[(i + 1) % pts.Count];
-                    a += p.X * q.Y - q.X * p.Y;
-                }
-                area = Math.Abs(a) / 2.0;
-            }
-            else
-            {
-                perimeter = 0.0;
+                // Chu vi, diện tích trên mặt bằng.
+                Polyline plan = ToPolyline(pts, true);
+                perimeter = plan.Length;
+                area = plan.Area;
             }
             return rows;
         }

@@ -102,7 +102,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal DBObject Get(ObjectId id)
         {
             if (id.IsNull || !ReferenceEquals(id.Db, this) || !Objects.TryGetValue(id.Value, out DBObject obj))
-                throw new AcException(ErrorStatus.NullObjectId);
+                throw new AcException(ErrorStatus.NullObjectId, "eNullObjectId");
             return obj;
         }
 
@@ -127,7 +127,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => _db.Get(id);
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { if (add) _db.Add(obj); }
         public void Commit() { }
-        public void Abort() { }
         public void Dispose() { }
     }
 
@@ -239,8 +238,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public ObjectId GetAt(string key) => _entries.TryGetValue(key, out ObjectId id) ? id : throw new AcException(ErrorStatus.KeyNotFound, key);
-
         internal void RemoveValue(ObjectId id)
         {
             foreach (string key in _entries.Where(e => e.Value == id).Select(e => e.Key).ToList()) _entries.Remove(key);
@@ -254,7 +251,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<ObjectId> _ids = new List<ObjectId>();
 
-        public Group() { }
         public Group(string description, bool selectable) { Description = description; Selectable = selectable; }
 
         public string Description { get; set; }

@@ -31,9 +31,8 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public sealed class PromptEntityResult : PromptResult
     {
-        internal PromptEntityResult(PromptStatus status, ObjectId id = default(ObjectId), Point3d picked = default(Point3d)) : base(status) { ObjectId = id; PickedPoint = picked; }
+        internal PromptEntityResult(PromptStatus status, ObjectId id = default(ObjectId)) : base(status) { ObjectId = id; }
         public ObjectId ObjectId { get; }
-        public Point3d PickedPoint { get; }
     }
 
     public sealed class PromptDoubleResult : PromptResult
@@ -52,8 +51,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private readonly List<ObjectId> _ids;
         internal SelectionSet(List<ObjectId> ids) { _ids = ids; }
-        public int Count => _ids.Count;
-        public ObjectId[] GetObjectIds() => _ids.ToArray();
         public IEnumerator<SelectedObject> GetEnumerator() => _ids.Select(id => new SelectedObject(id)).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -91,7 +88,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public sealed class PromptDoubleOptions : PromptOptions
     {
         public PromptDoubleOptions(string message) : base(message) { }
-        public bool AllowNone { get; set; }
     }
 
     public sealed class KeywordCollection : IEnumerable<string>
@@ -216,7 +212,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (!TryParsePoint(a, out Point3d p)) { Output.WriteLine("Point or option keyword required."); continue; }
                 Entity hit = Nearest(_doc.Database.ModelSpaceEntities(), p);
                 if (hit == null) { Output.WriteLine("Nothing selected."); return new PromptEntityResult(PromptStatus.Error); }
-                return new PromptEntityResult(PromptStatus.OK, hit.ObjectId, p);
+                return new PromptEntityResult(PromptStatus.OK, hit.ObjectId);
             }
         }
 

@@ -61,7 +61,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public string Contents { get; set; } = "";
         public Point3d Location { get; set; }
-        public double TextHeight { get; set; }
 
         internal override IEnumerable<Point3d> Points { get { yield return Location; } }
         internal override void MoveBy(Vector3d v) { Location += v; }
@@ -82,7 +81,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Circle : Entity
     {
-        public Circle() { Normal = Vector3d.ZAxis; }
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
         public Point3d Center { get; set; }
         public Vector3d Normal { get; set; }

@@ -23,7 +23,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d a, Vector3d v) => new Point3d(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
-        public override string ToString() => "(" + X + "," + Y + "," + Z + ")";
     }
 
     public struct Vector3d

@@ -16,12 +16,11 @@ namespace Autodesk.AutoCAD.Runtime
         public string GlobalName { get; }
     }
 
-    public enum ErrorStatus { OK = 0, InvalidInput, NullObjectId, WasErased, KeyNotFound }
+    public enum ErrorStatus { OK = 0, InvalidInput, NullObjectId, KeyNotFound }
 
     public class Exception : System.Exception
     {
         public Exception(ErrorStatus status, string message) : base(message) { ErrorStatus = status; }
-        public Exception(ErrorStatus status) : this(status, status.ToString()) { }
         public ErrorStatus ErrorStatus { get; }
     }
 
