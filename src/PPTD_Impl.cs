@@ -206,13 +206,13 @@ namespace OBRENIX
         // ===== PPTDUPDATE: đọc lại nguồn của session hiện tại và vẽ lại =====
         public static void UpdateCurrentSession(Document doc)
         {
-            if (!Redraw(doc, null))
+            if (!Redraw(doc))
                 doc.Editor.WriteMessage("\nChưa có bảng PPTD nào để cập nhật. Hãy chạy PPTD1 - PPTD4 trước.");
         }
 
         public static void UpdateCurrentSessionSilent(Document doc)
         {
-            Redraw(doc, null);
+            Redraw(doc);
         }
 
         // Bật/tắt Group cho session hiện tại, không vẽ lại.
@@ -330,11 +330,11 @@ namespace OBRENIX
             return (session != null && session.TableBasePoint.HasValue) ? session : null;
         }
 
-        private static bool Redraw(Document doc, List<Point3d> pts)
+        private static bool Redraw(Document doc)
         {
             PPTDSession session = DrawnSession();
             if (session == null) return false;
-            DrawSession(doc, session, pts);
+            DrawSession(doc, session);
             return true;
         }
 
