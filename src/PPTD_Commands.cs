@@ -131,6 +131,7 @@ namespace OBRENIX
             d1 = d1.GetNormal();
 
             double ang = Math.Atan2(d1.Y, d1.X) * 180.0 / Math.PI;
+            if (ang < 0.0) ang += 360.0;
             if (ang >= 90.0 && ang < 270.0) ang += 180.0;
             RotDeg = ang;
 

@@ -245,8 +245,8 @@ namespace OBRENIX
                 int at = pts.Count;
                 if (session.Command != "PPTD4")
                 {
-                    Polyline path = ToPolyline(pts, closed);
-                    at = (int)Math.Floor(path.GetParameterAtPoint(path.GetClosestPointTo(p, false))) + 1;
+                    using (Polyline path = ToPolyline(pts, closed))
+                        at = (int)Math.Floor(path.GetParameterAtPoint(path.GetClosestPointTo(p, false))) + 1;
                 }
                 pts.Insert(at, p);
                 order.Insert(at, -1);
@@ -490,9 +490,11 @@ namespace OBRENIX
                 rows.Add(close);
 
                 // Chu vi, diện tích trên mặt bằng.
-                Polyline plan = ToPolyline(pts, true);
-                perimeter = plan.Length;
-                area = plan.Area;
+                using (Polyline plan = ToPolyline(pts, true))
+                {
+                    perimeter = plan.Length;
+                    area = plan.Area;
+                }
             }
             return rows;
         }

@@ -1365,21 +1365,21 @@ namespace OBRENIX
                         foreach (var link in links)
                         {
                             if (!link.NameTextId.IsNull &&
-                                link.NameTextId.IsValid)
+                                link.NameTextId.IsValid && !link.NameTextId.IsErased)
                             {
                                 var ent = tr.GetObject(link.NameTextId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite, false) as Autodesk.AutoCAD.DatabaseServices.Entity;
                                 if (ent != null) ent.Visible = PPTDUserConfig.ShowSTT;
                             }
 
                             if (!link.CircleId.IsNull &&
-                                link.CircleId.IsValid)
+                                link.CircleId.IsValid && !link.CircleId.IsErased)
                             {
                                 var ent = tr.GetObject(link.CircleId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite, false) as Autodesk.AutoCAD.DatabaseServices.Entity;
                                 if (ent != null) ent.Visible = PPTDUserConfig.ShowSTT;
                             }
 
                             if (!link.LengthTextId.IsNull &&
-                                link.LengthTextId.IsValid)
+                                link.LengthTextId.IsValid && !link.LengthTextId.IsErased)
                             {
                                 var ent = tr.GetObject(link.LengthTextId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite, false) as Autodesk.AutoCAD.DatabaseServices.Entity;
                                 if (ent != null)

@@ -176,13 +176,13 @@ namespace OBRENIX
 
             Marshal.ReleaseComObject(hr);
             Marshal.ReleaseComObject(titleRange);
-            Marshal.ReleaseComObject(ws);
         }
 
         public void CloseRelease()
         {
             try
             {
+                if (App != null && Book != null && !App.Visible) { ((dynamic)Book).Close(false); ((dynamic)App).Quit(); }
                 if (Sheet != null) Marshal.ReleaseComObject(Sheet);
                 if (Book != null) Marshal.ReleaseComObject(Book);
                 if (App != null) Marshal.ReleaseComObject(App);

@@ -23,7 +23,7 @@ namespace OBRENIX
                 .Replace("\n", " ")
                 .Replace("\t", " ");
 
-            s = Regex.Replace(s, @"\\[A-Za-z]+;?", "");
+            s = Regex.Replace(s, @"\\[ACcFfHQTWp][^;]*;|\\[A-Za-z]", "");
             s = s.Replace("{", "");
             s = s.Replace("}", "");
 
@@ -366,7 +366,7 @@ namespace OBRENIX
             if (!double.IsNaN(xLen))
             {
                 var lenTexts = dataItems
-                    .Where(t => Math.Abs(t.Pt.X - xLen) < Math.Min(Math.Abs(t.Pt.X - xY), Math.Abs(t.Pt.X - xSTT)) &&
+                    .Where(t => Math.Abs(t.Pt.X - xLen) < Math.Min(Math.Min(Math.Abs(t.Pt.X - xY), Math.Abs(t.Pt.X - xSTT)), double.IsNaN(xZ) ? double.MaxValue : Math.Abs(t.Pt.X - xZ)) &&
                                 IsNumericText(t.Val))
                     .OrderByDescending(t => t.Pt.Y)
                     .ToList();

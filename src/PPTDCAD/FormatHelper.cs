@@ -285,8 +285,8 @@ namespace OBRENIX
             // Đưa chữ lên trên đoạn thẳng vuông góc + kèm padding dọc.
             double pad = textHeight * 1.2;
             Point3d ctrPos = new Point3d(
-                mid.X + Math.Cos(angle + Math.PI / 2.0) * pad,
-                mid.Y + Math.Sin(angle + Math.PI / 2.0) * pad,
+                mid.X + Math.Cos(readAngle + Math.PI / 2.0) * pad,
+                mid.Y + Math.Sin(readAngle + Math.PI / 2.0) * pad,
                 0.0);
 
             DBText dt = new DBText

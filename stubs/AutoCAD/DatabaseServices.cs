@@ -37,7 +37,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => "(" + Value + ")";
     }
 
-    public abstract class DBObject : GraphicsInterface.Drawable
+    public abstract class DBObject : GraphicsInterface.Drawable, IDisposable
     {
         public ObjectId ObjectId { get; internal set; }
         public Handle Handle => ObjectId.Handle;
@@ -48,6 +48,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public virtual void Erase() { IsErased = true; }
         public void UpgradeOpen() { }
+        public void Dispose() { } // no native object behind it here
 
         public virtual object Clone()
         {

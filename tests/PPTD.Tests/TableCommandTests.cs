@@ -94,6 +94,19 @@ namespace OBRENIX.Tests
         }
 
         [Fact]
+        public void PxbReadsMTextCellsThatCarryFormatCodes()
+        {
+            Document doc = Cad.NewDrawing("W -5,-10 30,5", "");
+            string[] cells = { @"{\H2.5;STT}", @"\C4;X (m)", "Y (m)", @"{\H2.5;1}", @"\C4;10.00", "20.00" };
+            for (int i = 0; i < cells.Length; i++)
+                Cad.Add(doc, new MText { Location = new Point3d(i % 3 * 10, i / 3 * -5, 0), Contents = cells[i] });
+
+            Exception ex = Record.Exception(() => _commands.PXB());
+
+            Assert.Contains("OBRENIX.ExcelUtil.Open", ex.StackTrace);
+        }
+
+        [Fact]
         public void Pptd1DrawsAClosedPolylineThroughThePickedPoints()
         {
             Document doc = Cad.NewDrawing("0,0", "10,0", "10,10", "", "Y", "30,0");

@@ -69,6 +69,19 @@ namespace OBRENIX.Tests
         }
 
         [Fact]
+        public void PnscdKeepsTheTextUprightOnARouteRunningDownLeft()
+        {
+            Document doc = Cad.NewDrawing("50,50", "102,100", "2,0", "", "60,50", "");
+            Cad.AddPolyline(doc, false, 100, 100, 0, 0);
+            AddText(doc, 102, 100, "10");
+            AddText(doc, 2, 0, "20");
+            _commands.PNSCD();
+
+            DBText t = Cad.Entities(doc).OfType<DBText>().Skip(2).Single();
+            Assert.Equal(45.0, t.Rotation * 180.0 / Math.PI % 360.0, 6);
+        }
+
+        [Fact]
         public void PnscdWithOneKnownTextAddsNothing()
         {
             Document doc = Cad.NewDrawing("50,0", "0,2", "");
