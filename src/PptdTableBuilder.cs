@@ -44,18 +44,18 @@ namespace OBRENIX
             double headerY = topY - rowTitleH - rowSubH;
             double bodyTopY = headerY - rows.Count * rowH;
 
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY, 0), new Point3d(right, topY, 0), (short)7));
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY - rowTitleH, 0), new Point3d(right, topY - rowTitleH, 0), (short)7));
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, headerY, 0), new Point3d(right, headerY, 0), (short)7));
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, bodyTopY, 0), new Point3d(right, bodyTopY, 0), (short)7));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY, 0), new Point3d(right, topY, 0), 7));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY - rowTitleH, 0), new Point3d(right, topY - rowTitleH, 0), 7));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, headerY, 0), new Point3d(right, headerY, 0), 7));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, bodyTopY, 0), new Point3d(right, bodyTopY, 0), 7));
 
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY, 0), new Point3d(left, bodyTopY, 0), (short)7));
-            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(right, topY, 0), new Point3d(right, bodyTopY, 0), (short)7));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, topY, 0), new Point3d(left, bodyTopY, 0), 7));
+            tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(right, topY, 0), new Point3d(right, bodyTopY, 0), 7));
 
             for (int i = 1; i < colX.Count - 1; i++)
-                tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(colX[i], topY - rowTitleH, 0), new Point3d(colX[i], bodyTopY, 0), (short)7));
+                tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(colX[i], topY - rowTitleH, 0), new Point3d(colX[i], bodyTopY, 0), 7));
 
-            tableIds.Add(AcadUtil.AddText(db, tr, btr, "BẢNG TỌA ĐỘ & CẠNH", new Point3d((left + right) / 2.0, topY - rowTitleH / 2.0, 0), textH, 0.0, (short)4));
+            tableIds.Add(AcadUtil.AddText(db, tr, btr, "BẢNG TỌA ĐỘ & CẠNH", new Point3d((left + right) / 2.0, topY - rowTitleH / 2.0, 0), textH, 0.0, 4));
 
             for (int i = 0; i < headers.Count; i++)
             {
@@ -76,7 +76,7 @@ namespace OBRENIX
                 if (showLen)
                     xRowR = showZ ? colX[4] : colX[3];
 
-                tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, yBot, 0), new Point3d(xRowR, yBot, 0), (short)7));
+                tableIds.Add(AcadUtil.AddLine(db, tr, btr, new Point3d(left, yBot, 0), new Point3d(xRowR, yBot, 0), 7));
 
                 string xCell = rows[r].X ?? "";
                 string yCell = rows[r].Y ?? "";
@@ -87,7 +87,7 @@ namespace OBRENIX
 
                 for (int c = 0; c < cells.Count; c++)
                 {
-                    short justify = (c == 0) ? (short)1 : (showLen && c == cells.Count - 1 ? (short)2 : (short)4);
+                    short aci = (c == 0) ? (short)1 : (showLen && c == cells.Count - 1 ? (short)2 : (short)4);
 
                     double yy = ytxt;
                     if (showLen && c == cells.Count - 1)
@@ -97,19 +97,19 @@ namespace OBRENIX
                         db, tr, btr, cells[c],
                         new Point3d((colX[c] + colX[c + 1]) / 2.0, yy, 0),
                         textH, 0.0,
-                        aci: justify));
+                        aci));
                 }
             }
 
             double infoY = bodyTopY - 2.2 * textH;
             if (perimeter > 0.0)
             {
-                infoIds.Add(AcadUtil.AddText(db, tr, btr, "Chu vi (m): " + AcadUtil.Rtos(perimeter, PPTDFormat.DistPrec), new Point3d((left + right) / 2.0, infoY, 0), textH, 0.0, (short)6));
+                infoIds.Add(AcadUtil.AddText(db, tr, btr, "Chu vi (m): " + AcadUtil.Rtos(perimeter, PPTDFormat.DistPrec), new Point3d((left + right) / 2.0, infoY, 0), textH, 0.0, 6));
                 infoY -= 1.4 * textH;
             }
             if (area.HasValue)
             {
-                infoIds.Add(AcadUtil.AddText(db, tr, btr, "Diện tích (m2): " + AcadUtil.Rtos(area.Value, PPTDFormat.DistPrec), new Point3d((left + right) / 2.0, infoY, 0), textH, 0.0, (short)6));
+                infoIds.Add(AcadUtil.AddText(db, tr, btr, "Diện tích (m2): " + AcadUtil.Rtos(area.Value, PPTDFormat.DistPrec), new Point3d((left + right) / 2.0, infoY, 0), textH, 0.0, 6));
             }
 
             return new PptdTableResult
