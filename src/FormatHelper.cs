@@ -12,7 +12,7 @@ using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace OBRENIX
 {
     // =========================================================
-    // ACAD UTIL - GIỮ HÀM CŨ
+    // ACAD UTIL
     // =========================================================
     internal static class AcadUtil
     {
@@ -269,7 +269,7 @@ namespace OBRENIX
         }
 
         public static ObjectId AddDPL_ReturnTextId(Database db, Transaction tr, BlockTableRecord btr,
-            Point3d pt1, Point3d pt2, int c2, double textHeight)
+            Point3d pt1, Point3d pt2, int prec, double textHeight)
         {
             double len = pt1.DistanceTo(pt2);
             // Góc nghiêng thực của đoạn
@@ -291,7 +291,7 @@ namespace OBRENIX
 
             DBText dt = new DBText
             {
-                TextString = Rtos(len, c2),
+                TextString = Rtos(len, prec),
                 Position = ctrPos,
                 Height = textHeight,
                 Rotation = readAngle,
@@ -355,7 +355,7 @@ namespace OBRENIX
     }
 
     // =========================================================
-    // FORMAT GIỮ NGUYÊN PHIÊN BẢN GỐC
+    // PPTD FORMAT
     // =========================================================
     internal static class PPTDFormat
     {
@@ -373,7 +373,7 @@ namespace OBRENIX
 
 
     // =========================================================
-    // PPTD GROUP RESULTS - CÓ SẴN CHO ALL-NEW PPTD (PREVIEW + UNDO GROUP)
+    // PPTD GROUP RESULTS
     // =========================================================
     internal sealed class PptdDrawResult
     {
