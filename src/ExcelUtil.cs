@@ -50,7 +50,7 @@ namespace OBRENIX
             Marshal.ReleaseComObject(start);
         }
 
-        /// <summary>Giữ giống luồng cũ: đổi cột X/Y khi export PPTD (chỉ Excel).</summary>
+        /// <summary>Đổi cột X/Y khi export PPTD (chỉ Excel).</summary>
         public void ExportPptdFormatted(List<PPTDPreviewRow> rows, bool hasZ, bool hasLength, double? perimeter, double? area)
         {
             if (App == null || Sheet == null) return;
@@ -78,13 +78,13 @@ namespace OBRENIX
             for (int i = 0; i < headers.Count; i++)
                 ws.Cells[2, i + 1] = headers[i];
 
-            dynamic hr = ws.Range[ws.Cells[2, 1], ws.Cells[2, totalCols]];
-            hr.HorizontalAlignment = Excel.XlHAlign.xlHAlignCenter;
-            hr.VerticalAlignment = Excel.XlVAlign.xlVAlignCenter;
-            hr.Font.Bold = true;
-            hr.Font.Size = 12;
-            hr.Borders.LineStyle = Excel.XlLineStyle.xlContinuous;
-            hr.Borders.Weight = Excel.XlBorderWeight.xlThin;
+            dynamic headerRange = ws.Range[ws.Cells[2, 1], ws.Cells[2, totalCols]];
+            headerRange.HorizontalAlignment = Excel.XlHAlign.xlHAlignCenter;
+            headerRange.VerticalAlignment = Excel.XlVAlign.xlVAlignCenter;
+            headerRange.Font.Bold = true;
+            headerRange.Font.Size = 12;
+            headerRange.Borders.LineStyle = Excel.XlLineStyle.xlContinuous;
+            headerRange.Borders.Weight = Excel.XlBorderWeight.xlThin;
 
             for (int c = 1; c <= totalCols; c++)
             {
@@ -100,7 +100,7 @@ namespace OBRENIX
                 int col = 1;
                 string xs = rows[i].X ?? "";
                 string ys = rows[i].Y ?? "";
-                PPTDCoordinateSwap.Apply(ref xs, ref ys); // Giống luồng cũ: đổi X/Y khi export Excel
+                PPTDCoordinateSwap.Apply(ref xs, ref ys); // Đổi X/Y khi export Excel
 
                 ws.Cells[r, col++] = rows[i].STT ?? "";
                 ws.Cells[r, col++] = xs;
@@ -147,34 +147,34 @@ namespace OBRENIX
             int row = end + 1;
             if (perimeter.HasValue && hasLength)
             {
-                dynamic pr = ws.Range[ws.Cells[row, 1], ws.Cells[row, totalCols]];
-                pr.Merge();
-                pr.Value2 = $"Chu vi (m): {perimeter.Value:0.00}";
-                pr.HorizontalAlignment = Excel.XlHAlign.xlHAlignCenter;
-                pr.Font.Size = 14;
-                pr.Font.Color = ColorTranslator.ToOle(Color.Red);
-                Marshal.ReleaseComObject(pr);
+                dynamic perimeterRange = ws.Range[ws.Cells[row, 1], ws.Cells[row, totalCols]];
+                perimeterRange.Merge();
+                perimeterRange.Value2 = $"Chu vi (m): {perimeter.Value:0.00}";
+                perimeterRange.HorizontalAlignment = Excel.XlHAlign.xlHAlignCenter;
+                perimeterRange.Font.Size = 14;
+                perimeterRange.Font.Color = ColorTranslator.ToOle(Color.Red);
+                Marshal.ReleaseComObject(perimeterRange);
                 row++;
             }
             if (area.HasValue)
             {
-                dynamic ar = ws.Range[ws.Cells[row, 1], ws.Cells[row, totalCols]];
-                ar.Merge();
-                ar.Value2 = $"Diện tích (m2): {area.Value:0.00}";
-                ar.HorizontalAlignment = Excel.XlHAlign.xlHAlignCenter;
-                ar.Font.Size = 14;
-                ar.Font.Color = ColorTranslator.ToOle(Color.Red);
-                Marshal.ReleaseComObject(ar);
+                dynamic areaRange = ws.Range[ws.Cells[row, 1], ws.Cells[row, totalCols]];
+                areaRange.Merge();
+                areaRange.Value2 = $"Diện tích (m2): {area.Value:0.00}";
+                areaRange.HorizontalAlignment = Excel.XlHAlign.xlHAlignCenter;
+                areaRange.Font.Size = 14;
+                areaRange.Font.Color = ColorTranslator.ToOle(Color.Red);
+                Marshal.ReleaseComObject(areaRange);
             }
 
             ws.Cells.Font.Name = "Times New Roman";
-            ((dynamic)ws.Columns[1]).ColumnWidth = 10;
-            ((dynamic)ws.Columns[2]).ColumnWidth = 14;
-            ((dynamic)ws.Columns[3]).ColumnWidth = 14;
-            if (hasZ) ((dynamic)ws.Columns[4]).ColumnWidth = 12;
-            if (hasLength) ((dynamic)ws.Columns[totalCols]).ColumnWidth = 16;
+            ws.Columns[1].ColumnWidth = 10;
+            ws.Columns[2].ColumnWidth = 14;
+            ws.Columns[3].ColumnWidth = 14;
+            if (hasZ) ws.Columns[4].ColumnWidth = 12;
+            if (hasLength) ws.Columns[totalCols].ColumnWidth = 16;
 
-            Marshal.ReleaseComObject(hr);
+            Marshal.ReleaseComObject(headerRange);
             Marshal.ReleaseComObject(titleRange);
         }
 
