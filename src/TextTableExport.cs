@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -62,7 +63,7 @@ namespace OBRENIX
 
             s = s.Replace(",", ".");
 
-            var m = System.Text.RegularExpressions.Regex.Matches(s, @"-?\d+(\.\d+)?");
+            var m = Regex.Matches(s, @"-?\d+(\.\d+)?");
             if (m.Count == 0) return false;
 
             return double.TryParse(
@@ -115,7 +116,7 @@ namespace OBRENIX
 
         // tìm số nằm ngay hàng (ưu tiên X sau label)
         private static TextItem FindNearestValueOnSameRow(
-            System.Collections.Generic.List<TextItem> items,
+            List<TextItem> items,
             TextItem labelItem,
             double sameRowTol = 2.5)
         {
@@ -127,7 +128,7 @@ namespace OBRENIX
                 .FirstOrDefault();
         }
 
-        private static double? ExtractFooterValue(System.Collections.Generic.List<TextItem> items, TextItem labelItem)
+        private static double? ExtractFooterValue(List<TextItem> items, TextItem labelItem)
         {
             if (labelItem == null) return null;
 
@@ -168,8 +169,8 @@ namespace OBRENIX
                 return;
             }
 
-            // 1) Read text entities
-            var items = new System.Collections.Generic.List<TextItem>();
+            // Read text entities
+            var items = new List<TextItem>();
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 bool preferTableInfo = false;
@@ -237,7 +238,7 @@ namespace OBRENIX
                 return;
             }
 
-            // 2) Find header row
+            // Find header row
             var headers = items
                 .Where(x => IsHeader(x.Val))
                 .OrderBy(x => x.Pt.X)
@@ -275,16 +276,14 @@ namespace OBRENIX
             var perimeterItem = items.FirstOrDefault(x => IsPerimeter(x.Val));
             var areaItem = items.FirstOrDefault(x => IsArea(x.Val));
 
-            double footerTopY = System.Linq.Enumerable.Max(
-                System.Linq.Enumerable.DefaultIfEmpty(
-                    System.Linq.Enumerable.Where(
-                        new[]
-                    {
-                        perimeterItem != null ? perimeterItem.Pt.Y : double.MinValue,
-                        areaItem != null ? areaItem.Pt.Y : double.MinValue
-                    },
-                        v => v > double.MinValue),
-                    double.MinValue));
+            double footerTopY = new[]
+                {
+                    perimeterItem != null ? perimeterItem.Pt.Y : double.MinValue,
+                    areaItem != null ? areaItem.Pt.Y : double.MinValue
+                }
+                .Where(v => v > double.MinValue)
+                .DefaultIfEmpty(double.MinValue)
+                .Max();
 
             // dữ liệu ở dưới header và trên dòng footer
             var dataItems = items
@@ -380,7 +379,7 @@ namespace OBRENIX
                 }
             }
 
-            // 5) Export
+            // Export
             bool hasZ =
                 rows.Any(r => !string.IsNullOrWhiteSpace(r.Z)) ||
                 hZ != null;
