@@ -617,9 +617,7 @@ namespace OBRENIX
             });
 
             var db = Application.DocumentManager.MdiActiveDocument?.Database;
-            List<string> stylesRaw = (db != null) ? TextStyleHelper.GetUnicodeTextStyles(db) : new List<string> { "Standard" };
-
-            var styles = stylesRaw;
+            List<string> styles = (db != null) ? TextStyleHelper.GetUnicodeTextStyles(db) : new List<string> { "Standard" };
             if (styles == null || styles.Count == 0)
                 styles = new List<string> { "Standard" };
 
@@ -719,18 +717,18 @@ namespace OBRENIX
             return root;
         }
 
-        private static TextBlock MakeCfgLabel(string t, int col)
+        private static TextBlock MakeCfgLabel(string text, int col)
         {
-            var t1 = new TextBlock
+            var label = new TextBlock
             {
-                Text = t,
+                Text = text,
                 FontSize = 11,
                 Foreground = BrushFromHex("#E5E7EB"),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 6, 0)
             };
-            Grid.SetColumn(t1, col);
-            return t1;
+            Grid.SetColumn(label, col);
+            return label;
         }
 
         private static FrameworkElement BuildColumnSelectorRow()
@@ -1283,16 +1281,16 @@ namespace OBRENIX
             string.Equals(x.RowKey, row.RowId ?? row.STT, StringComparison.OrdinalIgnoreCase));
         }
 
-        private static void SelectEntityInDrawing(Autodesk.AutoCAD.DatabaseServices.ObjectId id)
+        private static void SelectEntityInDrawing(ObjectId id)
         {
             try
             {
                 if (id.IsNull || !id.IsValid) return;
 
-                var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                var doc = Application.DocumentManager.MdiActiveDocument;
                 if (doc == null) return;
 
-                IntPtr hwnd = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle;
+                IntPtr hwnd = Application.MainWindow.Handle;
                 if (hwnd != IntPtr.Zero)
                 {
                     SetForegroundWindow(hwnd);
@@ -1367,21 +1365,21 @@ namespace OBRENIX
                             if (!link.NameTextId.IsNull &&
                                 link.NameTextId.IsValid && !link.NameTextId.IsErased)
                             {
-                                var ent = tr.GetObject(link.NameTextId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite, false) as Autodesk.AutoCAD.DatabaseServices.Entity;
+                                var ent = tr.GetObject(link.NameTextId, OpenMode.ForWrite, false) as Entity;
                                 if (ent != null) ent.Visible = PPTDUserConfig.ShowSTT;
                             }
 
                             if (!link.CircleId.IsNull &&
                                 link.CircleId.IsValid && !link.CircleId.IsErased)
                             {
-                                var ent = tr.GetObject(link.CircleId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite, false) as Autodesk.AutoCAD.DatabaseServices.Entity;
+                                var ent = tr.GetObject(link.CircleId, OpenMode.ForWrite, false) as Entity;
                                 if (ent != null) ent.Visible = PPTDUserConfig.ShowSTT;
                             }
 
                             if (!link.LengthTextId.IsNull &&
                                 link.LengthTextId.IsValid && !link.LengthTextId.IsErased)
                             {
-                                var ent = tr.GetObject(link.LengthTextId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite, false) as Autodesk.AutoCAD.DatabaseServices.Entity;
+                                var ent = tr.GetObject(link.LengthTextId, OpenMode.ForWrite, false) as Entity;
                                 if (ent != null)
                                     ent.Visible = lengthAllowed && PPTDUserConfig.ShowLength;   // PPTD4 luôn ẩn chiều dài
                             }
